@@ -59,8 +59,6 @@ public class ServerScript : MonoBehaviour {
 	// Update is called once per frame
 	void Update () {
 		if(playing){
-			// This check does not return, so the move block below still runs once on the step the
-			// match ends.
 			if(Time.time - startTime > maxGameTime || p1.health <= 0 || p2.health <= 0 || disconnectGame != 0){
 				Debug.Log("Game Over");
 				// A double knockout with unequal negative health logs Draw and also a winner,
@@ -82,6 +80,7 @@ public class ServerScript : MonoBehaviour {
 				if(disconnectGame != 2){
 					Network.CloseConnection(p2.net, true);
 				}
+				return;
 			}
 			// Pending actions are taken and cleared each step, so a key press counts for one step
 			// only and the last press within a step wins.
@@ -110,11 +109,11 @@ public class ServerScript : MonoBehaviour {
 				p2.net = players[1];
 				p1.reset();
 				p2.reset();
-				// The first two in the queue become p1 and p2; everyone still waiting is told the
-				// new queue length, not their own position.
+				// The first two in the queue become p1 and p2; everyone still waiting is told their
+				// new place, counting from 1.
 				players.RemoveRange(0,2);
 				for(int i = 0; i < players.Count; i++){
-					networkView.RPC("placeInLine", players[i], players.Count);
+					networkView.RPC("placeInLine", players[i], i + 1);
 				}
 				playing = true;
 				lastMoveTime = Time.time;
@@ -167,10 +166,10 @@ public class ServerScript : MonoBehaviour {
 
 	[RPC]
 	void keyPress(int a, NetworkMessageInfo n){
-		// Closing does not return, so the sender still goes through the checks below.
 		if(!playing){
 			Debug.Log("Someone is sending actions when a game isn't being played yet...");
 			Network.CloseConnection(n.sender, true);			
+			return;
 		}
 		if(n.sender == p1.net){
 			// Out-of-range values become NONE instead of casting to an undefined ACTION.
@@ -202,6 +201,7 @@ public class ServerScript : MonoBehaviour {
 		if(!playing){
 			Debug.Log("Someone is sending chat when a game isn't being played yet...");
 			Network.CloseConnection(n.sender, true);			
+			return;
 		}
 		if(n.sender == p1.net){
 			Debug.Log("Got chat from P1:" + s);
