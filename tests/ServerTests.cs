@@ -59,7 +59,7 @@ public class ServerTests {
 
 	[Fact]
 	public void chatIsLoggedWithItsSenderAndStrangersAreClosed(){
-		string[] lines = run("connect", "connect", "connect", "wait 0.125", "send 2 chat good  game", "send 3 chat hi");
+		string[] lines = run("connect", "connect", "connect", "wait 0.125", "send 2 chat good game", "send 3 chat hi");
 		Assert.Equal(new[]{ "Got chat from P2:good game", "Someone is sending chat who isn't playing yet...", "closed 3" }, after(lines, "Got chat from P2:good game").Take(3));
 	}
 
